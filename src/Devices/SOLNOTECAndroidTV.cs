@@ -268,6 +268,11 @@ namespace SOLNOTEC.Devices {
             if ( !this._alive ) this._unreachable();  //* nothing was heard on this connection - count the failure
         }
 
+        // The link went silent past the heartbeat and is dropped - the socket reconnects it
+        void _heard() {
+            this.onConsole?.Invoke( $">>[SOLNOTECAndroidTV._heard] nothing heard - link dropped" );
+        }
+
         // An already-secure primary link cannot be healed by pairing - count the failure
         void _tlsFailed( Exception ex ) {
             this.onConsole?.Invoke( $">>[SOLNOTECAndroidTV._tlsFailed]" + ex?.Message );
@@ -375,7 +380,7 @@ namespace SOLNOTEC.Devices {
                 } else if ( msg.has( 20 ) ) {
                     this._app( msg.message( 20 ).message( 1 ).text( 12 ) );  //* report foreground app
                 } else if ( msg.has( 40 ) ) {
-                    this.player.updatePower( msg.message( 40 ).flag( 1 ) );  //* report power state
+                    this.player.power_on( msg.message( 40 ).flag( 1 ) );  //* report power state
                 } else if ( msg.has( 50 ) ) {
                     // Volume values are stored on the driver only; no event is raised for them.
                     SOLNOTECProto v = msg.message( 50 );
@@ -404,7 +409,7 @@ namespace SOLNOTEC.Devices {
             // The bitwise AND keeps only the features that the receiver offered and this driver
             // supports; the same value is sent back here and in the configure acknowledgement.
             this._activeFeatures = details.integer( 1 ) & cFeatures;  //* echo supported optional features
-            this.player.updateDetails( this.vendor, this.model, this.version );
+            this.player.setDevice( this.vendor, this.model, this.version );
             const int kPower = 0x2;
             // Missing power support is reported, but the handshake still goes on.
             if ( ( this._activeFeatures & kPower ) == 0 ) this.onError?.Invoke( "[SOLNOTECAndroidTV] Receiver did not grant power control - power commands cannot be sent" );
@@ -421,7 +426,7 @@ namespace SOLNOTEC.Devices {
             app = app ?? string.Empty;
             if ( app.Length == 0 || app == this.currentApp ) return;
             this.currentApp = app;
-            this.player.updateApp( app );
+            this.player.playback_title( app );
             this.onApp?.Invoke( app );  //* owner reacts to app transitions here (visibility / feedback)
         }
 

@@ -280,7 +280,8 @@ namespace SOLNOTEC.SDK.AndroidTV.AppLauncher {
             ThreadPool.QueueUserWorkItem(
                 x => {
                     // Once the host resolves, cipa is put into the device URL and then used to
-                    // probe the port. If the port is open the device is marked ONLINE. If it is
+                    // probe the port. If the port is open the device is marked ONLINE and, once
+                    // a certificate is loaded, the link to the device is opened. If it is
                     // closed the device is marked OFFLINE and the key is cleared so the next apply
                     // tries again.
                     SOLNOTECUtilities.validateHostAsync(
@@ -290,8 +291,13 @@ namespace SOLNOTEC.SDK.AndroidTV.AppLauncher {
                             d.URL = $@"https://store.crestron.com/?a={cipa}";
                             cipa.portOpenAsync(
                                 port,
-                                () => device(
-                                    d => d.availabilityState = AvailabilityState.ONLINE),
+                                () => {
+                                    device(
+                                        d => d.availabilityState = AvailabilityState.ONLINE);
+                                    if (ensureCertificate()) {
+                                        androidTv.Link(ip, port);
+                                    }
+                                },
                                 () => {
                                     device(
                                         d => d.availabilityState = AvailabilityState.OFFLINE);
@@ -430,7 +436,7 @@ namespace SOLNOTEC.SDK.AndroidTV.AppLauncher {
                 }
 
                 ThreadPool.QueueUserWorkItem(
-                    x => androidTv.player.command(url));
+                    x => androidTv.launch(url));
             } catch (Exception ex) {
                 onException(
                     $@"{nameof(Extension)} {nameof(launchApp)}",
