@@ -28,7 +28,6 @@ namespace SOLNOTEC.Support {
     public class SOLNOTECTcp : IDisposable {
         const int cConnectTimeout = 5000;  //* ms allowed for the TCP connect (per address)
         const int cTlsTimeout = 5000;  //* ms allowed for the TLS handshake
-        const int cResolveTimeout = 5000;  //* ms allowed for a name lookup
         const int cSendTimeout = 5000;  //* ms a blocked write may take before the link is dropped
         const int cRetry = 1000;  //* ms between reconnect attempts
         const int cBuffer = 8192;  //* read chunk size
@@ -67,9 +66,7 @@ namespace SOLNOTEC.Support {
         sealed class Attempt {
             public string host;
             public int port;
-            public bool isName;  //* host is a name, so it is looked up again before each retry
             public IPAddress[] addresses;
-            public int tries;  //* connects started so far
             public volatile bool cancelled;
             public readonly CancellationTokenSource cancel = new CancellationTokenSource();
             public Socket pending;  //* socket still connecting or handshaking
@@ -118,9 +115,7 @@ namespace SOLNOTEC.Support {
                 this._log( $"[SOLNOTECTcp.Link] invalid port {port}" );
                 return false;
             }
-            IPAddress literal;
-            bool isName = !IPAddress.TryParse( host, out literal );
-            IPAddress[] addresses = isName ? this._resolve( host ) : new IPAddress[] { literal };
+            IPAddress[] addresses = this._resolve( host );
             if ( addresses == null || addresses.Length == 0 ) {
                 this._log( $"[SOLNOTECTcp.Link] invalid address '{host}'" );
                 try {
@@ -130,7 +125,7 @@ namespace SOLNOTEC.Support {
                 }
                 return false;
             }
-            Attempt a = new Attempt { host = host, port = port, isName = isName, addresses = addresses };
+            Attempt a = new Attempt { host = host, port = port, addresses = addresses };
             lock ( this._lock ) {
                 if ( this._disposed ) return false;
                 this._cancel( this._current );  //* a racing Link lost - the last one wins
@@ -338,10 +333,6 @@ namespace SOLNOTEC.Support {
         /// is only logged. Returns null on failure or when the attempt was cancelled.
         /// </summary>
         Connection _connect( Attempt a ) {
-            if ( a.isName && a.tries++ > 0 && !a.cancelled ) {
-                IPAddress[] fresh = this._resolve( a.host );  //* the name may point somewhere new
-                if ( fresh != null && fresh.Length > 0 ) a.addresses = fresh;
-            }
             Socket socket = null;
             foreach ( IPAddress address in a.addresses ) {
                 if ( a.cancelled ) return null;
@@ -447,20 +438,15 @@ namespace SOLNOTEC.Support {
             }
         }
 
-        // Name lookup with a timeout - null when the name cannot be resolved
+        // An address as it is, or a name looked up (IPv4 first) - null when it cannot be resolved
         IPAddress[] _resolve( string host ) {
             if ( string.IsNullOrEmpty( host ) ) return null;
+            IPAddress literal;
+            if ( IPAddress.TryParse( host, out literal ) ) return new IPAddress[] { literal };
             try {
-                Task<IPAddress[]> lookup = Dns.GetHostAddressesAsync( host );
-                if ( !lookup.Wait( cResolveTimeout ) ) {
-                    _observe( lookup );
-                    this._log( $"[SOLNOTECTcp] lookup of '{host}' timed out" );
-                    return null;
-                }
-                List<IPAddress> found = new List<IPAddress>();
-                foreach ( IPAddress address in lookup.Result ) if ( address.AddressFamily == AddressFamily.InterNetwork ) found.Add( address );
-                foreach ( IPAddress address in lookup.Result ) if ( address.AddressFamily == AddressFamily.InterNetworkV6 ) found.Add( address );
-                return found.ToArray();  //* IPv4 first
+                List<IPAddress> found = new List<IPAddress>( Dns.GetHostAddresses( host ) );
+                found.Sort( ( x, y ) => ( x.AddressFamily == AddressFamily.InterNetwork ? 0 : 1 ).CompareTo( y.AddressFamily == AddressFamily.InterNetwork ? 0 : 1 ) );
+                return found.ToArray();
             } catch ( Exception e ) {
                 this._log( $"[SOLNOTECTcp] lookup of '{host}' failed | {e.GetBaseException().Message}" );
                 return null;
@@ -472,13 +458,6 @@ namespace SOLNOTEC.Support {
                 socket.SetSocketOption( SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true );
             } catch ( Exception e ) {
                 this._log( $"[SOLNOTECTcp] keep-alive | {e.Message}" );
-                return;
-            }
-            try {  //* tighter probing where the platform allows it
-                socket.SetSocketOption( SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveTime, 10 );
-                socket.SetSocketOption( SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveInterval, 5 );
-                socket.SetSocketOption( SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveRetryCount, 3 );
-            } catch ( Exception ) {
             }
         }
 
