@@ -21,18 +21,18 @@ using SOLNOTEC.SDK.AndroidTV.AppLauncher;
 
 var configuration = new DataDrivenConfigurationController(args.Length > 0 ? args[0] : "appLauncher.state.json");
 var licensing = new HostLicensing();
-var extension = new Extension(new DriverControllerCreationArgs(configuration), new DriverImplementationResources(licensing));
-extension.UiValueChanged += (key, value) => Console.WriteLine($"ui {key} = {value}");
+var driver = new Extension(new DriverControllerCreationArgs(configuration), new DriverImplementationResources(licensing));
+driver.UiValueChanged += (key, value) => Console.WriteLine($"ui {key} = {value}");
 configuration.Restore();
 licensing.AnswerPending();
-extension.onInitialize();
+driver.onInitialize();
 
 foreach (var item in configuration.Items)
     Console.WriteLine($"item {item.Key} \"{item.Label}\" default \"{item.Default}\": {item.Description}");
 
 string shown = string.Empty;
 using var watch = new Timer(_ => {
-    var d = extension.Device;
+    var d = driver.Device;
     string state = $"device available={d.isAvailable} availabilityState={d.availabilityState} url={d.URL}";
     if (Interlocked.Exchange(ref shown, state) != state) Console.WriteLine(state);
 }, null, 0, 250);
@@ -52,14 +52,14 @@ while ((line = Console.ReadLine()) != null) {
             Console.WriteLine(errors == null ? "apply: no errors" : "apply errors: " + string.Join(", ", errors.Errors.Select(e => $"{e.Key}={e.Value}")));
             break;
         case "press" when words.Length > 1:
-            if (!extension.InvokeAction("AppLauncher" + words[1])) Console.WriteLine($"no button {words[1]}");
+            if (!driver.InvokeAction("AppLauncher" + words[1])) Console.WriteLine($"no button {words[1]}");
             break;
         case "quit":
-            extension.Dispose();
+            driver.Dispose();
             return;
         default:
             Console.WriteLine("commands: set KEY VALUE | apply [STEP] | press N | quit");
             break;
     }
 }
-extension.Dispose();
+driver.Dispose();
