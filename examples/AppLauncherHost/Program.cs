@@ -22,10 +22,12 @@ using SOLNOTEC.SDK.AndroidTV.AppLauncher;
 var configuration = new DataDrivenConfigurationController(args.Length > 0 ? args[0] : "appLauncher.state.json");
 var licensing = new HostLicensing();
 var driver = new Extension(new DriverControllerCreationArgs(configuration), new DriverImplementationResources(licensing));
-driver.UiValueChanged += (key, value) => Console.WriteLine($"ui {key} = {value}");
 configuration.Restore();
 licensing.AnswerPending();
 driver.onInitialize();
+Console.WriteLine("ui " + string.Join(", ", driver.UiValues.Where(v => !Equals(v.Value, string.Empty)).Select(v => $"{v.Key} = {v.Value}")));
+driver.UiValueChanged += (key, value) => Console.WriteLine($"ui {key} = {value}");
+driver.DefinitionChanged += (sender, e) => Console.WriteLine($"definition changed: {e.ItemCount} items");
 
 foreach (var item in configuration.Items)
     Console.WriteLine($"item {item.Key} \"{item.Label}\" default \"{item.Default}\": {item.Description}");

@@ -2,7 +2,6 @@
 // from and talks to the host through, in their plainest working form.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using Crestron.DeviceDrivers.SDK.EntityModel.Attributes;
@@ -22,8 +21,6 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
         public DriverEntityValue(object value) { Value = value; }
 
         public object Value { get; }
-
-        public override string ToString() => Convert.ToString(Value, CultureInfo.InvariantCulture) ?? string.Empty;
     }
 }
 
@@ -98,12 +95,9 @@ namespace Crestron.DeviceDrivers.SDK.Extensions
         protected ExtensionDriverBase(DriverControllerCreationArgs args, DriverImplementationResources resources)
         {
             ConfigurationController = args.Configuration;
-            Resources = resources;
         }
 
         public DataDrivenConfigurationController ConfigurationController { get; }
-
-        protected DriverImplementationResources Resources { get; }
 
         public event EventHandler<DefinitionChangedEventArgs> DefinitionChanged;
 

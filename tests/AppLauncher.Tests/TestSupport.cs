@@ -21,7 +21,7 @@ namespace SOLNOTEC.Tests
 
         static Output() { Console.SetOut(TextWriter.Synchronized(writer)); }
 
-        /// <summary>All the console printed from now on.</summary>
+        /// <summary>Where the console's output stands now, for Since.</summary>
         public static int Mark() { lock (writer) return writer.GetStringBuilder().Length; }
 
         public static string Since(int mark) { lock (writer) return writer.GetStringBuilder().ToString(mark, writer.GetStringBuilder().Length - mark); }
