@@ -410,7 +410,7 @@ namespace SOLNOTEC.Devices {
             // supports; the same value is sent back here and in the configure acknowledgement.
             this._activeFeatures = details.integer( 1 ) & cFeatures;  //* echo supported optional features
             this.player.setDevice( this.vendor, this.model, this.version );
-            const int kPower = 0x2;
+            const int kPower = 0x20;
             // Missing power support is reported, but the handshake still goes on.
             if ( ( this._activeFeatures & kPower ) == 0 ) this.onError?.Invoke( "[SOLNOTECAndroidTV] Receiver did not grant power control - power commands cannot be sent" );
             var client = new SOLNOTECProtoWriter().integer( 3, 1 ).text( 4, "Crestron Home" ).text( 5, "control" ).text( 6, "2025.1.0" );

@@ -41,6 +41,16 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
+        public void PinAppliedWithTheAddressPairsWithAFreshCertificateWhileTheRemotePortIsClosed()
+        {
+            using var receiver = new Receiver(pairPort: SOLNOTECAndroidTV.cPairPort);
+            using var host = new Host(stateFile);
+            Assert.Equal("AFFAK", host.Apply(("deviceIP", "127.0.0.1"), ("devicePORT", Wait.FreePort().ToString()), ("Pin", "123456")).Errors["Pin"]);
+            Assert.NotNull(receiver.WaitFor("pairing code", 20));
+            Assert.StartsWith("-----BEGIN CERTIFICATE-----", saved(host, "cdSignature"));
+        }
+
+        [Fact]
         public void RestartLinksWithTheSavedCertificate()
         {
             using var receiver = new Receiver(pairPort: SOLNOTECAndroidTV.cPairPort);

@@ -10,6 +10,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
@@ -321,8 +322,10 @@ namespace SOLNOTEC.SDK.AndroidTV.AppLauncher {
         /// one already loaded. If the saved state is not restored yet, it gives up. Next it tries
         /// the saved signature and key pair. Last it generates, loads and saves a new pair. Saving
         /// a new pair also clears the stored PIN, so checkPin will not skip a PIN accepted under
-        /// the old certificate.
+        /// the old certificate. It is synchronized because validateConnection and beginPairing
+        /// both call it on thread-pool workers, and two new pairs must not be made at once.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private bool ensureCertificate() {
             onConsole?.Invoke(
                 $@"{nameof(Extension)} {nameof(ensureCertificate)} {nameof(Device)} {androidTv.hasCertificate} {nd.isRestored}");
@@ -517,7 +520,8 @@ namespace SOLNOTEC.SDK.AndroidTV.AppLauncher {
         /// Returns early after dispose, while no host has been validated yet, or while a session is
         /// already open. The CompareExchange lets only one caller queue the job. The finally block
         /// resets the flag even if startPairing throws, so a later attempt can run. disposed is
-        /// checked again on the worker because Dispose may run before the job starts.
+        /// checked again on the worker because Dispose may run before the job starts, and the
+        /// certificate is loaded or made there first, since pairing needs one.
         /// </summary>
         private void beginPairing() {
             onConsole?.Invoke(
@@ -534,7 +538,7 @@ namespace SOLNOTEC.SDK.AndroidTV.AppLauncher {
             ThreadPool.QueueUserWorkItem(
                 x => {
                     try {
-                        if (!disposed) {
+                        if (!disposed && ensureCertificate()) {
                             androidTv.startPairing(
                                 hostAddress,
                                 nameof(AppLauncher),
