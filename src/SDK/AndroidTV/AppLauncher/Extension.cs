@@ -81,7 +81,7 @@ namespace SOLNOTEC.SDK.AndroidTV.AppLauncher {
 
                 buttonList = new CPLLCSDKDeviceButtonList(
                     this,
-                    (SOLNOTECListButtonsDevice) (object) Device,
+                    Device,
                     nameof(AppLauncher),
                     10);
                 buttonList.onConsole = toConsole;
@@ -141,7 +141,7 @@ namespace SOLNOTEC.SDK.AndroidTV.AppLauncher {
                 useSaveState        = false,
                 isTcp               = true,
                 defHost             = string.Empty,
-                defPort             = 6466,
+                defPort             = SOLNOTECAndroidTV.cPort,
                 hasLogin            = false,
                 coverType           = @"Cover_Tv",
                 uiTitle             = @"AndroidTV",
@@ -270,27 +270,27 @@ namespace SOLNOTEC.SDK.AndroidTV.AppLauncher {
 
             string ip   = (nd.getString(@"deviceIP") ?? string.Empty).Trim();
             int port    = (int)nd.getLong(@"devicePORT");
-            string com  = $@"{ip}:{port}";
+            string key  = $@"{ip}:{port}";
 
-            if (ip == string.Empty || com == connectionKey) {
+            if (ip == string.Empty || key == connectionKey) {
                 return;
             }
 
-            connectionKey = com;
+            connectionKey = key;
             hostAddress = ip;
             ThreadPool.QueueUserWorkItem(
                 x => {
-                    // Once the host resolves, cipa is put into the device URL and then used to
-                    // probe the port. If the port is open the device is marked ONLINE and, once
+                    // Once the host resolves, its address is put into the device URL and then used
+                    // to probe the port. If the port is open the device is marked ONLINE and, once
                     // a certificate is loaded, the link to the device is opened. If it is
                     // closed the device is marked OFFLINE and the key is cleared so the next apply
                     // tries again.
                     SOLNOTECUtilities.validateHostAsync(
                         ip,
                         null,
-                        (cipa, _) => Device.mutate(d => {
-                            d.URL = $@"https://store.crestron.com/?a={cipa}";
-                            cipa.portOpenAsync(
+                        (address, _) => Device.mutate(d => {
+                            d.URL = $@"https://store.crestron.com/?a={address}";
+                            address.portOpenAsync(
                                 port,
                                 () => {
                                     device(
@@ -302,19 +302,19 @@ namespace SOLNOTEC.SDK.AndroidTV.AppLauncher {
                                 () => {
                                     device(
                                         d => d.availabilityState = AvailabilityState.OFFLINE);
-                                    resetConnection(com);
+                                    resetConnection(key);
                                 });
                         }));
                 });
         }
 
-        private void resetConnection(string bname) {
+        private void resetConnection(string key) {
             onConsole?.Invoke(
-                $@"{nameof(Extension)} {nameof(resetConnection)} {bname}");
+                $@"{nameof(Extension)} {nameof(resetConnection)} {key}");
 
             // Clears the key only if it still equals the one that failed. If a newer address was
             // queued in the meantime, that key is kept.
-            Interlocked.CompareExchange(ref connectionKey, string.Empty, bname);
+            Interlocked.CompareExchange(ref connectionKey, string.Empty, key);
         }
 
         /// <summary>
@@ -401,39 +401,39 @@ namespace SOLNOTEC.SDK.AndroidTV.AppLauncher {
         }
 
         /// <summary>
-        /// b is the button index passed to getValues. The third value wins when it is non-empty,
+        /// button is the index passed to getValues. The third value wins when it is non-empty,
         /// and otherwise the label is used. For example, {"Netflix","Netflix","com.netflix.ninja"}
         /// gives "com.netflix.ninja", and {"Netflix","",""} gives "Netflix". If appLink returns an
         /// empty string or the player is unavailable, the launch is only logged. The command is
         /// queued so the press handler returns at once.
         /// </summary>
         private void launchApp(
-                int b) {
+                int button) {
             onConsole?.Invoke(
-                $@"{nameof(Extension)} {nameof(launchApp)} {b}");
+                $@"{nameof(Extension)} {nameof(launchApp)} {button}");
 
             try {
-                string[] vs = buttonList.getValues(b);
+                string[] values = buttonList.getValues(button);
 
-                if (vs == null || vs.Length == 0) {
+                if (values == null || values.Length == 0) {
                     return;
                 }
                 
-                string app = vs.Length > 2 && vs[2] != string.Empty ? vs[2] : vs[0];
+                string app = values.Length > 2 && values[2] != string.Empty ? values[2] : values[0];
 
                 string url = AndroidTVPlayer.appLink(
                     app);
 
                 if (url == string.Empty) {
                     onErrorLog(
-                        $@"{vs[0]} Launch: {app}. Unable To Match An Application");
+                        $@"{values[0]} Launch: {app}. Unable To Match An Application");
 
                     return;
                 }
 
                 if (!androidTv.player.isAvailable) {
                     onErrorLog(
-                        $@"{vs[0]} Launch Failed. Device Not Available.");
+                        $@"{values[0]} Launch Failed. Device Not Available.");
 
                     return;
                 }
@@ -542,7 +542,7 @@ namespace SOLNOTEC.SDK.AndroidTV.AppLauncher {
                             androidTv.startPairing(
                                 hostAddress,
                                 nameof(AppLauncher),
-                                6467);
+                                SOLNOTECAndroidTV.cPairPort);
                         }
                     } catch (Exception ex) {
                         onException(
@@ -574,9 +574,9 @@ namespace SOLNOTEC.SDK.AndroidTV.AppLauncher {
         /// <summary>
         /// Device errors are only logged here and do not change availability or pairing.
         /// </summary>
-        private void onDeviceError(string bname) {
+        private void onDeviceError(string message) {
             onConsole?.Invoke(
-                $@"{nameof(Extension)} {nameof(onDeviceError)} {bname}");
+                $@"{nameof(Extension)} {nameof(onDeviceError)} {message}");
         }
 
         private void invalidAddress() {
@@ -588,11 +588,11 @@ namespace SOLNOTEC.SDK.AndroidTV.AppLauncher {
         /// A device being added or updated both go through updateAvailability, so either event
         /// refreshes the availability flag and the UI.
         /// </summary>
-        private void deviceAdded(SOLNOTECBaseDevice b) {
+        private void deviceAdded(SOLNOTECBaseDevice player) {
             updateAvailability();
         }
 
-        private void deviceUpdated(SOLNOTECBaseDevice b) {
+        private void deviceUpdated(SOLNOTECBaseDevice player) {
             updateAvailability();
         }
     }
