@@ -62,7 +62,7 @@ namespace SOLNOTEC.SDK.Device
         {
             onConsole?.Invoke($"[CPLLCSDKDeviceButtonList.establishAttributes] {item}");
             for (int n = 1; n <= _list.number; n++)
-                Owner.nd.addString(key(n), $"{item} {n}", $"Button {n}, a JSON object such as {Example}", string.Empty, false, false);
+                Owner.configuration.addString(key(n), $"{item} {n}", $"Button {n}, a JSON object such as {Example}", string.Empty, false, false);
             addAttributes?.Invoke();
             Owner.ConfigurationController.Applier = apply;
         }
@@ -118,7 +118,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         public string[] getValues(int b)
         {
-            string text = (Owner.nd.getString(key(b)) ?? string.Empty).Trim();
+            string text = (Owner.configuration.getString(key(b)) ?? string.Empty).Trim();
             if (text == string.Empty)
                 return null;
             try

@@ -10,7 +10,7 @@ namespace SOLNOTEC.SDK.Extension
 {
     public interface ICPLLCOwner
     {
-        CPLLCSDKConfiguration nd { get; }
+        CPLLCSDKConfiguration configuration { get; }
         DataDrivenConfigurationController ConfigurationController { get; }
         void SetUiValue(string key, object value);
         void DefineAction(string name, Action action);

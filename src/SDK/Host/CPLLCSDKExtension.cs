@@ -42,10 +42,10 @@ namespace SOLNOTEC.SDK.Host {
             this.name = name;
             Device = device;
             Device.coverType = settings.coverType;
-            nd = new CPLLCSDKConfiguration(ConfigurationController);
+            configuration = new CPLLCSDKConfiguration(ConfigurationController);
             if (settings.isTcp) {
-                nd.addString(@"deviceIP", @"IP Address", @"Address Of The Device", settings.defHost, false, false);
-                nd.addLong(@"devicePORT", @"Port", @"TCP Port Of The Device", settings.defPort, 1, 65535);
+                configuration.addString(@"deviceIP", @"IP Address", @"Address Of The Device", settings.defHost, false, false);
+                configuration.addLong(@"devicePORT", @"Port", @"TCP Port Of The Device", settings.defPort, 1, 65535);
             }
 
             debugging = new SOLNOTECDebugSwitch(GetType().Assembly, name, false);
@@ -59,7 +59,7 @@ namespace SOLNOTEC.SDK.Host {
 
         public SOLNOTECListButtonsDevice Device { get; }
 
-        public CPLLCSDKConfiguration nd { get; }
+        public CPLLCSDKConfiguration configuration { get; }
 
         public bool isTesting => debugging.isOn;
 
@@ -113,7 +113,7 @@ namespace SOLNOTEC.SDK.Host {
         /// The entered token was refused: its error key goes on each item it is shown on.
         /// </summary>
         public void invalidToken() {
-            foreach (string field in nd.fieldsOf(@"AFFAK")) {
+            foreach (string field in configuration.fieldsOf(@"AFFAK")) {
                 eDict[field] = @"AFFAK";
             }
         }
@@ -128,7 +128,7 @@ namespace SOLNOTEC.SDK.Host {
                 IDictionary<string, DriverEntityValue?>                         values) {
             eDict.Clear();
             foreach (KeyValuePair<string, DriverEntityValue?> value in values ?? new Dictionary<string, DriverEntityValue?>()) {
-                string error = nd.set(value.Key, value.Value?.Value);
+                string error = configuration.set(value.Key, value.Value?.Value);
                 if (error != null) {
                     eDict[value.Key] = error;
                 }

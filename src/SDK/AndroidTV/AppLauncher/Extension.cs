@@ -184,23 +184,23 @@ namespace SOLNOTEC.SDK.AndroidTV.AppLauncher {
         private void addExtensionAttributes() {
             onConsole?.Invoke($@"{nameof(Extension)} {nameof(addExtensionAttributes)}");
 
-            nd.addString(
+            configuration.addString(
                 @"Pin",
                 @"Pin",
                 @"Pin Required For Certificate Pairing",
                 string.Empty,
                 false,
                 false);
-            nd.addSaved(
+            configuration.addSaved(
                 @"cdSignature",
                 string.Empty);
-            nd.addSaved(
+            configuration.addSaved(
                 @"cdEncodedPrivateKey",
                 string.Empty);
-            nd.addSaved(
+            configuration.addSaved(
                 @"cdPairingToken",
                 string.Empty);
-            nd.errorsOn(
+            configuration.errorsOn(
                 @"AFFAK",
                 new[] { @"Pin" });
         }
@@ -268,8 +268,8 @@ namespace SOLNOTEC.SDK.AndroidTV.AppLauncher {
             onConsole?.Invoke(
                 $@"{nameof(Extension)} {nameof(validateConnection)}");
 
-            string ip   = (nd.getString(@"deviceIP") ?? string.Empty).Trim();
-            int port    = (int)nd.getLong(@"devicePORT");
+            string ip   = (configuration.getString(@"deviceIP") ?? string.Empty).Trim();
+            int port    = (int)configuration.getLong(@"devicePORT");
             string key  = $@"{ip}:{port}";
 
             if (ip == string.Empty || key == connectionKey) {
@@ -328,20 +328,20 @@ namespace SOLNOTEC.SDK.AndroidTV.AppLauncher {
         [MethodImpl(MethodImplOptions.Synchronized)]
         private bool ensureCertificate() {
             onConsole?.Invoke(
-                $@"{nameof(Extension)} {nameof(ensureCertificate)} {nameof(Device)} {androidTv.hasCertificate} {nd.isRestored}");
+                $@"{nameof(Extension)} {nameof(ensureCertificate)} {nameof(Device)} {androidTv.hasCertificate} {configuration.isRestored}");
 
             if (androidTv.hasCertificate) {
                 return true;
             }
 
-            if (!nd.isRestored) {
+            if (!configuration.isRestored) {
                 return false;
             }
 
-            string signature    = nd.getSaved<string>(
+            string signature    = configuration.getSaved<string>(
                 @"cdSignature",
                 string.Empty) ?? string.Empty;
-            string privKey      = nd.getSaved<string>(
+            string privKey      = configuration.getSaved<string>(
                 @"cdEncodedPrivateKey",
                 string.Empty) ?? string.Empty;
 
@@ -368,15 +368,15 @@ namespace SOLNOTEC.SDK.AndroidTV.AppLauncher {
                 return false;
             }
 
-            nd.storeSaved(
+            configuration.storeSaved(
                 @"cdSignature",
                 signature,
                 ConfigurationController);
-            nd.storeSaved(
+            configuration.storeSaved(
                 @"cdEncodedPrivateKey",
                 privKey,
                 ConfigurationController);
-            nd.storeSaved(
+            configuration.storeSaved(
                 @"cdPairingToken",
                 string.Empty,
                 ConfigurationController);
@@ -455,9 +455,9 @@ namespace SOLNOTEC.SDK.AndroidTV.AppLauncher {
             onConsole?.Invoke(
                 $@"{nameof(Extension)} {nameof(checkPin)}");
 
-            string pin = (nd.getString(@"Pin") ?? string.Empty).Trim().ToUpperInvariant();
+            string pin = (configuration.getString(@"Pin") ?? string.Empty).Trim().ToUpperInvariant();
 
-            if (pin == string.Empty || pin == (nd.getSaved<string>(@"cdPairingToken", string.Empty) ?? string.Empty)) {
+            if (pin == string.Empty || pin == (configuration.getSaved<string>(@"cdPairingToken", string.Empty) ?? string.Empty)) {
                 return;
             }
 
@@ -482,7 +482,7 @@ namespace SOLNOTEC.SDK.AndroidTV.AppLauncher {
                 $@"{nameof(Extension)} {nameof(checkPin)} Success => {state}");
 
             if (state == true) {
-                nd.storeSaved(
+                configuration.storeSaved(
                     @"cdPairingToken",
                     pin,
                     ConfigurationController);
@@ -509,7 +509,7 @@ namespace SOLNOTEC.SDK.AndroidTV.AppLauncher {
                 return;
             }
 
-            nd.storeSaved(
+            configuration.storeSaved(
                 @"cdPairingToken",
                 string.Empty,
                 ConfigurationController);
