@@ -242,7 +242,7 @@ namespace SOLNOTEC.Devices {
             lock ( this._linkLock ) {  //* serialize against a concurrent _link
                 this._linkSocket?.UnLink();
             }
-            this._up( false );
+            this._setAvailable( false );
         }
 
         // Link state of the primary (remote control) socket
@@ -264,7 +264,7 @@ namespace SOLNOTEC.Devices {
         /// </summary>
         void _down() {
             this.onConsole?.Invoke( $">>[SOLNOTECAndroidTV._down]>>alive={this._alive}" );
-            this._up( false );
+            this._setAvailable( false );
             if ( !this._alive ) this._unreachable();  //* nothing was heard on this connection - count the failure
         }
 
@@ -287,7 +287,7 @@ namespace SOLNOTEC.Devices {
             // latch, clears paired and fires onNotPaired; a fourth returns because the latch is
             // set. Any parsed inbound message resets the count to zero.
             this.onConsole?.Invoke( $"[SOLNOTECAndroidTV._unreachable]>>count={this._pairCount + 1}" );
-            this._up( false );
+            this._setAvailable( false );
             if ( ++this._pairCount < cPairThreshold || this._notPairedFired ) return;
             this._notPairedFired = true;
             this.paired = false;
@@ -298,10 +298,10 @@ namespace SOLNOTEC.Devices {
         /// Fires onUpdate only when availability actually changes, so repeated drops do not flood
         /// the owner.
         /// </summary>
-        void _up( bool up ) {
-            this.onConsole?.Invoke( $"[SOLNOTECAndroidTV._up({up})]" );
-            if ( this.player.isAvailable == up ) return;
-            this.player.isAvailable = up;
+        void _setAvailable( bool available ) {
+            this.onConsole?.Invoke( $"[SOLNOTECAndroidTV._setAvailable({available})]" );
+            if ( this.player.isAvailable == available ) return;
+            this.player.isAvailable = available;
             this.onUpdate?.Invoke( this.player );
         }
 
@@ -372,7 +372,7 @@ namespace SOLNOTEC.Devices {
                     this._send( new SOLNOTECProtoWriter().message( 2, new SOLNOTECProtoWriter().integer( 1, this._activeFeatures ) ), true );  //* configure OK - acknowledge
                     this.paired = true;
                     this._notPairedFired = false;
-                    this._up( true );  //* the TV is now remote-controlled
+                    this._setAvailable( true );  //* the TV is now remote-controlled
                 } else if ( msg.has( 8 ) ) {
                     // The pong carries back the ping's own field 1 value, e.g. ping 7 is answered
                     // with pong 7.
@@ -458,8 +458,7 @@ namespace SOLNOTEC.Devices {
             // another thread.
             SOLNOTECTcp socket = this._linkSocket;
             if ( socket == null ) return;  //* teardown already cleared the socket
-            byte[] f = _frame( content );
-            socket.Tx( f );
+            socket.Tx( _frame( content ) );
         }
 
         /// <summary>

@@ -38,7 +38,7 @@ namespace SOLNOTEC.Devices {
                         this.onError?.Invoke( $"[SOLNOTECAndroidTV.startPairing] No certificate / key pair loaded - cannot pair - use setCertificate first" );
                         return false;
                     }
-                    // A disconnect calls _relink, which wakes a pending exchange so it fails at
+                    // A disconnect calls _pairDown, which wakes a pending exchange so it fails at
                     // once instead of waiting out the timeout.
                     var socket = new SOLNOTECTcp {
                         useTls = true,  //* TLS - the pairing code must not cross the LAN in clear text
@@ -46,7 +46,7 @@ namespace SOLNOTEC.Devices {
                         traceRx = false,
                         autoReconnect = false,  //* a pairing session is interactive
                         onRx = this._pair,
-                        onDisconnected = this._relink,
+                        onDisconnected = this._pairDown,
                         onConsole = this.onConsole,
                         onException = this.onException,
                     };
@@ -166,7 +166,7 @@ namespace SOLNOTEC.Devices {
         /// Every pairing request starts with the same version and status fields.
         /// </summary>
         static SOLNOTECProtoWriter _pairHeader() {
-            return new SOLNOTECProtoWriter().integer( 1, 2 ).integer( 2, 200 );  //* protocol version 2, status 200
+            return new SOLNOTECProtoWriter().integer( 1, 2 ).integer( 2, cPairOK );  //* protocol version 2, status 200
         }
 
         // Send a pairing request and return once its reply has arrived (wrong reply id = failed session)
@@ -216,30 +216,27 @@ namespace SOLNOTEC.Devices {
         /// <summary>
         /// Only pulses; the waiting loop then finds the socket disconnected and returns.
         /// </summary>
-        void _relink() {
-            this.onConsole?.Invoke( $"[SOLNOTECAndroidTV._relink]" );
+        void _pairDown() {
+            this.onConsole?.Invoke( $"[SOLNOTECAndroidTV._pairDown]" );
             lock ( this._held ) Monitor.PulseAll( this._held );  //* fail any blocking pair wait - handled locally
         }
 
         // Pair socket read loop - raw bytes frame into the pair queue and each parsed reply is handed
         // to the waiting exchange
         void _pair( byte[] data ) {
-            System.Action<string> w = this.onConsole;
-            if ( w != null ) w($"[SOLNOTECAndroidTV._pair] {data?.Length ?? 0} byte(s)");
+            this.onConsole?.Invoke( $"[SOLNOTECAndroidTV._pair] {data?.Length ?? 0} byte(s)" );
             if ( data == null || data.Length == 0 || this._released ) return;
             List<byte[]> frames;
             try {
                 lock ( this._inLock ) frames = _frame( this._pairQueue, data );
             } catch ( Exception e ) {
-                w = this.onConsole;
-                if ( w != null ) w($"[SOLNOTECAndroidTV._pair] dropped malformed stream | {e.Message}");
+                this.onConsole?.Invoke( $"[SOLNOTECAndroidTV._pair] dropped malformed stream | {e.Message}" );
                 lock ( this._inLock ) this._pairQueue.Clear();
                 return;
             }
             foreach ( byte[] frame in frames ) {
                 SOLNOTECProto response = SOLNOTECProto.tryParse( frame );
-                w = this.onConsole;
-                if ( w != null ) w($"[SOLNOTECAndroidTV._pair] Received {response}");
+                this.onConsole?.Invoke( $"[SOLNOTECAndroidTV._pair] Received {response}" );
                 if ( response != null ) { lock ( this._held ) { this._pairResponse = response; Monitor.PulseAll( this._held ); } }
             }
         }
