@@ -3,7 +3,7 @@
  * actions into key codes sent through the owning SOLNOTECAndroidTV's key method. The constructor
  * fills in fixed identity and power handlers, then runs the set* methods to describe a single
  * always-routed output and to attach playback, menu, media-menu and channel handlers. The owning
- * TV object later pushes state back through setDevice, power_on and playback_title, and the last
+ * TV object later pushes state back through setDevice, updatePower and updateApp, and the last
  * two raise its onUpdate only when something changed. The static appName and appLink helpers
  * translate between package names and friendly names through the shared cApps table, producing
  * market launch links.
@@ -115,7 +115,7 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Power actions always send a Pulse, while the other handlers pass on whatever command
         /// function the caller supplies. The device starts unavailable and Off, so the first
-        /// power_on report always differs from the stored state and raises an update.
+        /// updatePower report always differs from the stored state and raises an update.
         /// </summary>
         public AndroidTVPlayer(SOLNOTECAndroidTV tv)
         {
@@ -184,7 +184,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke("AndroidTVPlayer attaching playback");
             var p = playback;
             // Status is seeded as Stop but reported as unsupported; only content info is
-            // advertised, because playback_title keeps its Title current.
+            // advertised, because updateApp keeps its Title current.
             p.status = SOLNOTECMediaPlaybackPlaybackStatus.Stop;
             p.contentInfo = new SOLNOTECMediaPlaybackContentInfo();
             p.hasStatus = false;
@@ -282,9 +282,9 @@ namespace SOLNOTEC.Devices
             if (!String.IsNullOrWhiteSpace(model)) Model = model.Trim();
         }
 
-        internal void power_on(bool isOn)
+        internal void updatePower(bool isOn)
         {
-            onConsole?.Invoke($"AndroidTVPlayer.power_on: {isOn}");
+            onConsole?.Invoke($"AndroidTVPlayer.updatePower: {isOn}");
             // A false report maps to Standby rather than Off; returning early when the state is
             // unchanged keeps onUpdate from firing on repeated reports.
             var state = isOn ? SOLNOTECDevicePowerState.On : SOLNOTECDevicePowerState.Standby;
@@ -293,9 +293,9 @@ namespace SOLNOTEC.Devices
             _tv.onUpdate?.Invoke(this);
         }
 
-        internal void playback_title(string title)
+        internal void updateApp(string title)
         {
-            onConsole?.Invoke("AndroidTVPlayer.playback_title: " + title);
+            onConsole?.Invoke("AndroidTVPlayer.updateApp: " + title);
             // The incoming title is a package name; it is shown as its friendly name, so
             // "com.hulu.plus" is stored as "Hulu".
             var info = appName(title);

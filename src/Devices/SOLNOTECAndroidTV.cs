@@ -380,7 +380,7 @@ namespace SOLNOTEC.Devices {
                 } else if ( msg.has( 20 ) ) {
                     this._app( msg.message( 20 ).message( 1 ).text( 12 ) );  //* report foreground app
                 } else if ( msg.has( 40 ) ) {
-                    this.player.power_on( msg.message( 40 ).flag( 1 ) );  //* report power state
+                    this.player.updatePower( msg.message( 40 ).flag( 1 ) );  //* report power state
                 } else if ( msg.has( 50 ) ) {
                     // Volume values are stored on the driver only; no event is raised for them.
                     SOLNOTECProto v = msg.message( 50 );
@@ -426,7 +426,7 @@ namespace SOLNOTEC.Devices {
             app = app ?? string.Empty;
             if ( app.Length == 0 || app == this.currentApp ) return;
             this.currentApp = app;
-            this.player.playback_title( app );
+            this.player.updateApp( app );
             this.onApp?.Invoke( app );  //* owner reacts to app transitions here (visibility / feedback)
         }
 
