@@ -76,17 +76,17 @@ namespace SOLNOTEC.License {
         // Start listening to debug mode switches
         public void Start() {
             // cache version information and fall back to the placeholder version if it is not available
-            string driverNameA = this._assembly.GetName().Name;
+            string driverName = this._assembly.GetName().Name;
             // An empty version is replaced by the placeholder "?.?.?.?" in all later messages.
             this.driverVersion = SOLNOTECLicenseFiles.driverVersion( this._assembly );
             if ( this.driverVersion == String.Empty ) this.driverVersion = dbgVersion;
-            this.onConsole?.Invoke( $"[SOLNOTECDebugSwitch.Start] Modified for {driverNameA}" );
+            this.onConsole?.Invoke( $"[SOLNOTECDebugSwitch.Start] Modified for {driverName}" );
 
             // start listening to file flags
-            if ( this._atStart ) Crestron.SimplSharp.CrestronConsole.PrintLine( this._module + " version driver update - " + this.driverVersion + " started at program start" );
+            if ( this._atStart ) CrestronConsole.PrintLine( this._module + " version driver update - " + this.driverVersion + " started at program start" );
             // One flag is keyed by the assembly name and the other by dbgChange; both report to
             // the same handler.
-            this._specificFlag = new SOLNOTECFileFlag( dbgProcessor, driverNameA );
+            this._specificFlag = new SOLNOTECFileFlag( dbgProcessor, driverName );
             this._devFlag = new SOLNOTECFileFlag( dbgProcessor, dbgChange );
             foreach ( var flag in new SOLNOTECFileFlag[] { this._specificFlag, this._devFlag } ) {
                 flag.onException = this._exception;

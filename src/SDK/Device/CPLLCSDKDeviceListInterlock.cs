@@ -17,10 +17,10 @@ namespace SOLNOTEC.SDK.Device
         /// <summary>
         /// Overrides the base factory so that _list holds an interlock list.
         /// </summary>
-        override protected SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIButtonList newList(string item, int number)
+        override protected CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
             onConsole?.Invoke(string.Format(Properties.Resources.CPLLCSDKDeviceButtonListNewListNetButtonList, Parent.Name, item, number));
-            return new SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIListInterlock(Owner, device.coverType, 100, item, number);
+            return new CPLLCSDKExtensionUIListInterlock(Owner, device.coverType, 100, item, number);
         }
 
         public string Current
@@ -29,7 +29,7 @@ namespace SOLNOTEC.SDK.Device
             {
                 // If _list is not an interlock list, the cast gives null, so an empty string is
                 // returned.
-                return (_list as SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIListInterlock)?.Current ?? string.Empty;
+                return (_list as CPLLCSDKExtensionUIListInterlock)?.Current ?? string.Empty;
             }
         }
 
@@ -39,7 +39,7 @@ namespace SOLNOTEC.SDK.Device
             // list.
             onConsole?.Invoke(Properties.Resources.CPLLCSDKDeviceButtonListSetModeSetModeDeviceMode + Parent.Name + Properties.Resources.CPLLCSDKDeviceButtonListSetModeToMode + mode);
 
-            (_list as SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
+            (_list as CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
         }
     }
 }
